@@ -257,7 +257,7 @@ namespace SylaNex.E4D
             CreateNotes(t, E4DProject, addInformation);
             // Shape: E4D_ID, the separator, the folder name, a dash, then the project file's UTC
             // write time as 14 digits.
-            t.ImportedOrderId = String.Format(CultureInfo.InvariantCulture, "{0}{1}-{2}-{3:yyyyMMddhhmmss}",
+            t.ImportedOrderId = String.Format(CultureInfo.InvariantCulture, "{0}{1}{2}-{3:yyyyMMddhhmmss}",
                                               ImportHelper.E4D_ID, ImportHelper.InternalOrderIdSeparator, projectName,
                                               projectFileInfo.LastWriteTimeUtc);
 
@@ -340,7 +340,7 @@ namespace SylaNex.E4D
 
             #region copy project file
             // The project file keeps its own name and overwrites an existing copy.
-            var targetE4dFile = targetDir + @"\" + e4dDocName;
+            var targetE4dFile = Path.Combine(targetDir, e4dDocName);
             try
             {
                 if (File.Exists(ProjectFileName))

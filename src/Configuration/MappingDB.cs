@@ -11,7 +11,6 @@ using log4net;
 using SylaNex.E4D.Model;
 using SylaNex.Import.Common;
 using SylaNex.E4D.Model.Mappings;
-using SylaNex.Import.Common.Mapper;
 
 namespace SylaNex.E4D.Configuration
 {

@@ -1,0 +1,131 @@
+using System.IO;
+using System.Linq;
+using SylaNex.DataAccess.Model;
+using SylaNex.DataAccess.Model.Treatment;
+using SylaNex.DataAccess.Model.Treatment.Parameters;
+using SylaNex.DentalObjects;
+using Xunit;
+using CustomWorkDefinitions = SylaNex.DataAccess.DAOFactory;
+
+namespace ScanImport04.Tests
+{
+    /// <summary>
+    /// J2: a scanner case becomes a treatment of the host.
+    /// </summary>
+    public class ConvertTests
+    {
+        [Fact]
+        public void CaseWithRestorationsInOneJawGivesMappedWorksAntagonistsAndNotes()
+        {
+            using var c = new CaseFolder(CaseFolder.PrepAndAntagonist, CaseFolder.UpperCrownAndInlay, "prep.stl", "antagonist.stl", "margin_16.pts");
+
+            var t = c.Convert(out var status, out var warnings);
+
+            Assert.Equal(ImportStatus.Consistent, status);
+            Assert.Equal("", warnings.Trim());
+            Assert.Equal(new[] { "16 Crown LithiumDisilicate", "15 Inlay Composite", "46 Antagonist Healthy", "45 Antagonist Healthy" },
+                         t.ToothList.Select(tw => tw.ToothId + " " + tw.WorkTypeString + " " + tw.MaterialString));
+            Assert.Equal("AntagonistType=AntAgainstMarginScan", string.Join(";", t.TreatmentParameterList.Select(p => p.ParameterString + "=" + p.ValueString)));
+            Assert.Contains("16: e.max", t.Notes);
+            Assert.Contains("15: A3", t.Notes);
+            Assert.Matches(@"^E4D#Smith_Anna-\d{14}$", t.ImportedOrderId);
+            Assert.Equal(("Smith", "Anna"), (t.Patient.LastName, t.Patient.FirstName));
+        }
+
+        [Fact]
+        public void MissingCaseFileOrCorruptMappingFails()
+        {
+            using var c = new CaseFolder(CaseFolder.PrepAndAntagonist, CaseFolder.UpperCrownAndInlay);
+            File.Delete(c.SummaryFile);
+            Assert.Null(c.Convert(out var status, out _));
+            Assert.Equal(ImportStatus.PermanentlyFailed, status);
+
+            using var d = new CaseFolder(CaseFolder.PrepAndAntagonist, CaseFolder.UpperCrownAndInlay, "mapping.config");
+            var converter = new SylaNex.E4D.E4D2DentalProjectConverter(d.SummaryFile, Path.Combine(Path.GetDirectoryName(d.SummaryFile), "mapping.config"));
+            status = default;
+            string warnings = null;
+            Assert.Null(converter.Convert(new LabModel(), null, ref status, ref warnings));
+            Assert.Equal(ImportStatus.PermanentlyFailed, status);
+            Assert.StartsWith("ScanImport04.E4DMappingDBFileCorrupt", warnings);
+        }
+
+        [Fact]
+        public void UnmappedRestorationTypeSkipsTheTooth()
+        {
+            using var c = new CaseFolder("", CaseFolder.UpperCrownAndInlay + "<tooth ada_id=\"5\" type=\"Bridge\" material=\"e.max\" />");
+
+            var t = c.Convert(out var status, out var warnings);
+
+            Assert.Equal(ImportStatus.Inconsistent, status);
+            Assert.Equal(new[] { "16", "15" }, t.ToothList.Select(tw => tw.ToothId));
+            Assert.Contains("ScanImport04.ToothSkipped: 14", warnings);
+        }
+
+        [Fact]
+        public void UnmappedMaterialFallsBackToDefaultThenFirstMaterial()
+        {
+            using var c = new CaseFolder("", "<tooth ada_id=\"3\" type=\"Crown\" material=\"Gold\" /><tooth ada_id=\"4\" type=\"Inlay\" />");
+
+            var t = c.Convert(out var status, out var warnings);
+
+            Assert.Equal(ImportStatus.Inconsistent, status);
+            Assert.Equal("Zirconia", c.Work(t, "16").MaterialString);
+            Assert.Equal("Composite", c.Work(t, "15").MaterialString);
+            Assert.Contains("UseDefaultInstead", warnings);
+            Assert.Contains("UseFirstAvail", warnings);
+        }
+
+        [Fact]
+        public void PracticeCustomValueAppliesWithinTheParameterRange()
+        {
+            using var c = new CaseFolder("", CaseFolder.UpperCrownAndInlay);
+            var inRange = new CustomWorkDefinition { WorkType = "Crown", Material = "LithiumDisilicate", Practice = c.Practice };
+            inRange.ParamList.Add(new NumericToothWorkParameter { ParameterString = "CementGap", Value = 0.1 });
+            inRange.ParamList.Add(new NumericToothWorkParameter { ParameterString = "MinimalThickness", Value = 3.0 });
+            var outOfRange = new CustomWorkDefinition { WorkType = "Inlay", Material = "Composite", Practice = c.Practice };
+            outOfRange.ParamList.Add(new NumericToothWorkParameter { ParameterString = "CementGap", Value = 0.5 });
+            CustomWorkDefinitions.CustomWorkDefinitionDAO.Add(inRange);
+            CustomWorkDefinitions.CustomWorkDefinitionDAO.Add(outOfRange);
+
+            var t = c.Convert();
+
+            Assert.Equal(0.1, Numeric(c.Work(t, "16"), "CementGap"));
+            Assert.Equal(3.0, Numeric(c.Work(t, "16"), "MinimalThickness"));
+            Assert.Equal(0.08, Numeric(c.Work(t, "15"), "CementGap"));
+        }
+
+        [Fact]
+        public void MappingOverwritesTextualParameterAndItsDependentValue()
+        {
+            using var c = new CaseFolder("", CaseFolder.UpperCrownAndInlay);
+
+            var t = c.Convert();
+
+            var inlayDesign = c.Work(t, "15").GetTextualParameter("Design");
+            Assert.Equal("Reduced", inlayDesign.ValueString);
+            Assert.Equal("None", inlayDesign.DependentValues["OcclusalContact"]);
+            var crownDesign = c.Work(t, "16").GetTextualParameter("Design");
+            Assert.Equal("Anatomic", crownDesign.ValueString);
+            Assert.Equal("Normal", crownDesign.DependentValues["OcclusalContact"]);
+        }
+
+        [Fact]
+        public void PatientIsReusedOnlyWhenExactlyOneMatches()
+        {
+            using var c = new CaseFolder("", CaseFolder.UpperCrownAndInlay);
+            var known = new Patient { LastName = "SMITH", FirstName = "anna", Practice = c.Practice };
+            CustomWorkDefinitions.PatientDAO.Add(known);
+            Assert.Same(known, c.Convert().Patient);
+
+            CustomWorkDefinitions.PatientDAO.Add(new Patient { LastName = "Smith", FirstName = "Anna", Practice = c.Practice });
+            var patient = c.Convert().Patient;
+            Assert.NotSame(known, patient);
+            Assert.Equal(("Smith", "Anna", c.Practice), (patient.LastName, patient.FirstName, patient.Practice));
+        }
+
+        private static double? Numeric(ToothWork work, string name)
+        {
+            return work.Parameters.OfType<NumericToothWorkParameter>().Single(p => p.ParameterString == name).Value;
+        }
+    }
+}
