@@ -34,19 +34,9 @@ namespace DentalConfig.Utils
             Save(_fileName);
         }
 
-        /// <summary>
-        /// A log that can't be written is given up, so logging never fails an import.
-        /// </summary>
         public void Save(string fileName)
         {
-            try
-            {
-                File.WriteAllLines(fileName, _lines);
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                Console.Error.WriteLine("Could not write {0}: {1}", fileName, e.Message);
-            }
+            File.WriteAllLines(fileName, _lines);
         }
     }
 

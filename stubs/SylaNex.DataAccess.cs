@@ -29,8 +29,7 @@ namespace SylaNex.DataAccess
 
         public void Add(CustomWorkDefinition customWorkDefinition)
         {
-            lock (_items)
-                _items.Add(customWorkDefinition);
+            _items.Add(customWorkDefinition);
         }
 
         /// <summary>
@@ -38,8 +37,7 @@ namespace SylaNex.DataAccess
         /// </summary>
         public CustomWorkDefinition GetCustomWorkDefinition(string workType, string material, Practice practice)
         {
-            lock (_items)
-                return _items.FirstOrDefault(c => c.WorkType == workType && c.Material == material && c.Practice.Id.PracticeId == practice.Id.PracticeId);
+            return _items.FirstOrDefault(c => c.WorkType == workType && c.Material == material && c.Practice.Id.PracticeId == practice.Id.PracticeId);
         }
     }
 
@@ -49,14 +47,12 @@ namespace SylaNex.DataAccess
 
         public void Add(Patient patient)
         {
-            lock (_items)
-                _items.Add(patient);
+            _items.Add(patient);
         }
 
         public List<Patient> GetPatientList(int practiceId, int laboratoryId)
         {
-            lock (_items)
-                return _items.Where(p => p.Practice.Id.PracticeId == practiceId && p.Practice.Laboratory.LaboratoryId == laboratoryId).ToList();
+            return _items.Where(p => p.Practice.Id.PracticeId == practiceId && p.Practice.Laboratory.LaboratoryId == laboratoryId).ToList();
         }
     }
 }

@@ -46,7 +46,7 @@ namespace ScanImport04.Tests
             File.WriteAllText(SummaryFile, "<case version=\"1.0\" implementation=\"test\">" + scans + "<restorations>" + teeth + "</restorations></case>");
             foreach (var file in files)
                 WriteFile(file, file.EndsWith(".pts") ? "2\nBEGIN_POINTS\n1 2 3\n4 5 6\nEND_POINTS\n" : file);
-            int id = System.Threading.Interlocked.Increment(ref _practices);
+            int id = ++_practices;
             Practice = new Practice { Id = new PracticeKey { PracticeId = id }, Laboratory = new Laboratory { LaboratoryId = 1 } };
             Converter = new E4D2DentalProjectConverter(SummaryFile, MappingFile, (lab, model, name) => Practice);
         }

@@ -1,11 +1,11 @@
 using System.IO;
 using System.Linq;
+using SylaNex.DataAccess;
 using SylaNex.DataAccess.Model;
 using SylaNex.DataAccess.Model.Treatment;
 using SylaNex.DataAccess.Model.Treatment.Parameters;
 using SylaNex.DentalObjects;
 using Xunit;
-using CustomWorkDefinitions = SylaNex.DataAccess.DAOFactory;
 
 namespace ScanImport04.Tests
 {
@@ -84,8 +84,8 @@ namespace ScanImport04.Tests
             inRange.ParamList.Add(new NumericToothWorkParameter { ParameterString = "MinimalThickness", Value = 3.0 });
             var outOfRange = new CustomWorkDefinition { WorkType = "Inlay", Material = "Composite", Practice = c.Practice };
             outOfRange.ParamList.Add(new NumericToothWorkParameter { ParameterString = "CementGap", Value = 0.5 });
-            CustomWorkDefinitions.CustomWorkDefinitionDAO.Add(inRange);
-            CustomWorkDefinitions.CustomWorkDefinitionDAO.Add(outOfRange);
+            DAOFactory.CustomWorkDefinitionDAO.Add(inRange);
+            DAOFactory.CustomWorkDefinitionDAO.Add(outOfRange);
 
             var t = c.Convert();
 
@@ -114,10 +114,10 @@ namespace ScanImport04.Tests
         {
             using var c = new CaseFolder("", CaseFolder.UpperCrownAndInlay);
             var known = new Patient { LastName = "SMITH", FirstName = "anna", Practice = c.Practice };
-            CustomWorkDefinitions.PatientDAO.Add(known);
+            DAOFactory.PatientDAO.Add(known);
             Assert.Same(known, c.Convert().Patient);
 
-            CustomWorkDefinitions.PatientDAO.Add(new Patient { LastName = "Smith", FirstName = "Anna", Practice = c.Practice });
+            DAOFactory.PatientDAO.Add(new Patient { LastName = "Smith", FirstName = "Anna", Practice = c.Practice });
             var patient = c.Convert().Patient;
             Assert.NotSame(known, patient);
             Assert.Equal(("Smith", "Anna", c.Practice), (patient.LastName, patient.FirstName, patient.Practice));
