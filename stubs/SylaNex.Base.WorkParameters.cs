@@ -62,23 +62,27 @@ namespace SylaNex.Base.WorkParameters.Model
             var lithiumDisilicate = new Material { ShortName = "LithiumDisilicate" };
             var composite = new Material { ShortName = "Composite" };
 
-            var antagonist = new WorkType { ShortName = "Antagonist", WorkName = "Antagonist" };
-            antagonist.AddMaterials(healthy);
+            var antagonist = Work("Antagonist", "Antagonist", healthy);
 
-            var crown = new WorkType { ShortName = "Crown", WorkName = "Full crown" };
-            crown.AddMaterials(zirconia, lithiumDisilicate);
+            var crown = Work("Crown", "Full crown", zirconia, lithiumDisilicate);
             crown.NumericParams.Add(new NumericWorkTypeParameter { ShortName = "CementGap", Value = 0.05, MinValue = 0.0, MaxValue = 0.2 });
             crown.NumericEnumParams.Add(new NumericEnumWorkTypeParameter { ShortName = "MinimalThickness", Value = 0.5 });
             crown.TextualParams.Add(Design());
 
-            var inlay = new WorkType { ShortName = "Inlay", WorkName = "Inlay" };
-            inlay.AddMaterials(composite, lithiumDisilicate);
+            var inlay = Work("Inlay", "Inlay", composite, lithiumDisilicate);
             inlay.NumericParams.Add(new NumericWorkTypeParameter { ShortName = "CementGap", Value = 0.08, MinValue = 0.0, MaxValue = 0.2 });
             inlay.TextualParams.Add(Design());
 
             var info = new WorkParamsInfo();
             info.WorkTypes.AddRange(new[] { antagonist, crown, inlay });
             return info;
+        }
+
+        private static WorkType Work(string shortName, string workName, params Material[] materials)
+        {
+            var workType = new WorkType { ShortName = shortName, WorkName = workName };
+            workType.UsedMaterials.AddRange(materials.Select(m => new UsedMaterial { Material = m }));
+            return workType;
         }
 
         /// <summary>
@@ -102,18 +106,13 @@ namespace SylaNex.Base.WorkParameters.Model
 
         public string WorkName { get; set; }
 
-        public List<UsedMaterial> UsedMaterials { get; set; } = new List<UsedMaterial>();
+        public List<UsedMaterial> UsedMaterials { get; } = new List<UsedMaterial>();
 
         public List<NumericWorkTypeParameter> NumericParams { get; } = new List<NumericWorkTypeParameter>();
 
         public List<NumericEnumWorkTypeParameter> NumericEnumParams { get; } = new List<NumericEnumWorkTypeParameter>();
 
         public List<TextualWorkTypeParameter> TextualParams { get; } = new List<TextualWorkTypeParameter>();
-
-        public void AddMaterials(params Material[] materials)
-        {
-            UsedMaterials.AddRange(materials.Select(m => new UsedMaterial { Material = m }));
-        }
 
         /// <summary>
         /// Null when the work type is not offered in that material.
