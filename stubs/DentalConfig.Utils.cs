@@ -6,7 +6,7 @@ using System.IO;
 namespace DentalConfig.Utils
 {
     /// <summary>
-    /// Collects lines and writes them all to a file on Save.
+    /// Collects lines and writes them all to a file on Save, when the file's folder exists.
     /// </summary>
     public class Customlogger
     {
@@ -36,7 +36,8 @@ namespace DentalConfig.Utils
 
         public void Save(string fileName)
         {
-            File.WriteAllLines(fileName, _lines);
+            if (Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(fileName))))
+                File.WriteAllLines(fileName, _lines);
         }
     }
 
