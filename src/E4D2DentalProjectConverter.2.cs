@@ -82,7 +82,7 @@ namespace SylaNex.E4D
             ProjectFileName = projectFileName;
             _mappingDBFileName = mappingDBFileName;
             _queueForPracticeDelegate = queueForPracticeDelegate;
-            _clog = new Customlogger(Path.Combine(ProjectDir, "import.log"));
+            _clog = new Customlogger(Path.Combine(ProjectDir ?? string.Empty, "import.log"));
             _clog.AppendLine("Initializing ScanImport04 converter for project {0}, using mapping database {1}", projectFileName, mappingDBFileName);
         }
 
@@ -127,14 +127,15 @@ namespace SylaNex.E4D
             mappingDB = null;
             try
             {
-                // The file stream is not disposed here, so the mapping file stays open until the
-                // stream is finalised.
-                mappingDB = (MappingDB)xmlSerializer.Deserialize(new FileStream(_mappingDBFileName, FileMode.Open, FileAccess.Read));
+                using (var mappingStream = new FileStream(_mappingDBFileName, FileMode.Open, FileAccess.Read))
+                {
+                    mappingDB = (MappingDB)xmlSerializer.Deserialize(mappingStream);
+                }
             }
             catch (Exception ex)
             {
                 importStatus = ImportStatus.Failed;
-                warnings = ConfigBase.Translation.StringFormat("ScanImport04.E4DMappingDBFileCorrupt", ProjectFileName, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
+                warnings = ConfigBase.Translation.StringFormat("ScanImport04.E4DMappingDBFileCorrupt", _mappingDBFileName, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
                 _clog.AppendLineAndSave("Error importing mapping DB. Message:\r\n{0}", warnings);
                 return null;
             }
@@ -216,9 +217,8 @@ namespace SylaNex.E4D
             ProceedTreatmentParameters(treatment, E4DProject);
             CreateNotes(treatment, E4DProject, optValidationNotes);
             // Order id is "<E4D id><separator><scan folder>-<timestamp>", e.g. folder "Smith_John"
-            // written at 14:05:09 gives "...Smith_John-20240101020509"; "hh" is the 12-hour clock,
-            // so afternoon and morning times share the same digits.
-            treatment.ImportedOrderId = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}-{3:yyyyMMddhhmmss}", ImportHelper.E4D_ID, ImportHelper.InternalOrderIdSeparator, scanDirName, projectFileNameInfo.LastWriteTimeUtc);
+            // written at 14:05:09 gives "...Smith_John-20240101140509", on the 24-hour clock.
+            treatment.ImportedOrderId = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}-{3:yyyyMMddHHmmss}", ImportHelper.E4D_ID, ImportHelper.InternalOrderIdSeparator, scanDirName, projectFileNameInfo.LastWriteTimeUtc);
             warnings = stringBuilder.ToString();
             StringBuilder debugLog = new StringBuilder();
             debugLog.AppendLine("ProjectFileName:" + ProjectFileName);
@@ -415,7 +415,7 @@ namespace SylaNex.E4D
                 if (restorationTypeString == null)
                 {
                     containsMissingStuffOrErrors = true;
-                    stringBuilder.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ReconstructionTypeMappingMissing", teethRow.ReconstructionType));
+                    stringBuilder.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ReconstructionTypeMappingMissing", teethRow.ToothIdLocalized, teethRow.ReconstructionType));
                     stringBuilder.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ToothSkipped", teethRow.ToothIdLocalized));
                     continue;
                 }
@@ -427,7 +427,7 @@ namespace SylaNex.E4D
                     stringBuilder.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ToothSkipped", teethRow.ToothIdLocalized));
                     continue;
                 }
-                if (workType.UsedMaterials == null)
+                if (workType.UsedMaterials == null || !workType.UsedMaterials.Any())
                 {
                     containsMissingStuffOrErrors = true;
                     stringBuilder.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.WorkType.EmptyMaterialList", restorationTypeString));
@@ -451,8 +451,6 @@ namespace SylaNex.E4D
                 {
                     if (string.IsNullOrEmpty(recoTypeMapping.DefaultMaterial))
                     {
-                        // Throws when UsedMaterials is non-null but empty; only null is checked
-                        // above.
                         materialToUse = workType.UsedMaterials[0].Material.ShortName;
                         containsMissingStuffOrErrors = true;
                         stringBuilder.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.E4DMaterialNotDefinedOrMapped.UseFirstAvail", teethRow.ReconstructionType, materialProposalFromTooth, materialToUse));
@@ -580,9 +578,8 @@ namespace SylaNex.E4D
                 if (cwd != null)
                 {
                     NumericToothWorkParameter customParam = CustomWorkDefinition.FindNumericParameter(paramz.ShortName, cwd.ParamList);
-                    if (customParam != null)
+                    if (customParam != null && customParam.Value != null)
                     {
-                        // The cast throws if the custom parameter has a null value.
                         double customParamValue = (double)customParam.Value;
                         // A practice-specific numeric value is used only inside the parameter's
                         // min/max range; outside it the default stays. The enum branch below
@@ -607,7 +604,7 @@ namespace SylaNex.E4D
                 if (cwd != null)
                 {
                     NumericToothWorkParameter customParam = CustomWorkDefinition.FindNumericParameter(paramz.ShortName, cwd.ParamList);
-                    if (customParam != null)
+                    if (customParam != null && customParam.Value != null)
                     {
                         valz = (double)customParam.Value;
                     }

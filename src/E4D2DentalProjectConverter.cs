@@ -103,7 +103,7 @@ namespace SylaNex.E4D
             _queueForPracticeDelegate = queueForPracticeDelegate;
             // The import log starts in the scanner project folder.
             // CopyE4DProjectFilesToDentalProject later saves it into the target folder as well.
-            _clog = new Customlogger(Path.Combine(ProjectDir, "import.log"));
+            _clog = new Customlogger(Path.Combine(ProjectDir ?? string.Empty, "import.log"));
             _clog.AppendLine("Initializing ScanImport04 converter for project {0}, using mapping database {1}", projectFileName, mappingDBFileName);
         }
 
@@ -161,7 +161,7 @@ namespace SylaNex.E4D
             catch (Exception e)
             {
                 importStatus = ImportStatus.PermanentlyFailed;
-                warnings = ConfigBase.Translation.StringFormat("ScanImport04.E4DMappingDBFileCorrupt", ProjectFileName, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e));
+                warnings = ConfigBase.Translation.StringFormat("ScanImport04.E4DMappingDBFileCorrupt", _mappingDBFileName, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(e));
                 _clog.AppendLineAndSave("Error importing mapping DB. Message:\r\n{0}", warnings);
                 return null;
             }
@@ -256,8 +256,8 @@ namespace SylaNex.E4D
             ProceedTreatmentParameters(t, E4DProject);
             CreateNotes(t, E4DProject, addInformation);
             // Shape: E4D_ID, the separator, the folder name, a dash, then the project file's UTC
-            // write time as 14 digits.
-            t.ImportedOrderId = String.Format(CultureInfo.InvariantCulture, "{0}{1}{2}-{3:yyyyMMddhhmmss}",
+            // write time as 14 digits, on the 24-hour clock.
+            t.ImportedOrderId = String.Format(CultureInfo.InvariantCulture, "{0}{1}{2}-{3:yyyyMMddHHmmss}",
                                               ImportHelper.E4D_ID, ImportHelper.InternalOrderIdSeparator, projectName,
                                               projectFileInfo.LastWriteTimeUtc);
 
@@ -468,7 +468,7 @@ namespace SylaNex.E4D
                 if (recoType == null)
                 {
                     treatmentHasErrors = true;
-                    messages.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ReconstructionTypeMappingMissing", toothInfo.ReconstructionType));
+                    messages.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ReconstructionTypeMappingMissing", toothInfo.ToothIdLocalized, toothInfo.ReconstructionType));
                     messages.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ToothSkipped", toothInfo.ToothIdLocalized));
                     continue;
                 }
@@ -482,9 +482,9 @@ namespace SylaNex.E4D
                     messages.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.ToothSkipped", toothInfo.ToothIdLocalized));
                     continue;
                 }
-                // A null material list skips the tooth. The fallback below takes the first entry
-                // of this list.
-                if (workType.UsedMaterials == null)
+                // A null or empty material list skips the tooth. The fallback below takes the first
+                // entry of this list.
+                if (workType.UsedMaterials == null || !workType.UsedMaterials.Any())
                 {
                     treatmentHasErrors = true;
                     messages.AppendLine(ConfigBase.Translation.StringFormat("ScanImport04.WorkType.EmptyMaterialList", recoType));
@@ -641,7 +641,7 @@ namespace SylaNex.E4D
                 {
                     NumericToothWorkParameter ntwpCwd = CustomWorkDefinition.FindNumericParameter(NumericWTP.ShortName, cwd.ParamList);
 
-                    if (ntwpCwd != null)
+                    if (ntwpCwd != null && ntwpCwd.Value != null)
                     {
                         // Check the value range of customized workdefinition parameter
                         double cwdValue = (double)ntwpCwd.Value;
@@ -665,7 +665,7 @@ namespace SylaNex.E4D
                 if (cwd != null)
                 {
                     NumericToothWorkParameter ntwpCwd = CustomWorkDefinition.FindNumericParameter(NumericEnumWTP.ShortName, cwd.ParamList);
-                    if (ntwpCwd != null)
+                    if (ntwpCwd != null && ntwpCwd.Value != null)
                     {
                         // Enum parameters take the custom value without a range check.
                         paramValue = (double)ntwpCwd.Value;

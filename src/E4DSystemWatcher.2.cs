@@ -44,7 +44,7 @@ namespace SylaNex.E4D
             try
             {
                 // Only top-level folders count as cases; any error while listing ends the manual
-                // import silently.
+                // import and is logged.
                 string[] msgDirTable = Directory.GetDirectories(_baseWatchDir, "*", SearchOption.TopDirectoryOnly);
 
                 foreach (string projectDirectory in msgDirTable)
@@ -52,9 +52,9 @@ namespace SylaNex.E4D
                     EnqueueProject(projectDirectory);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored. no project
+                _log.ErrorFormat("Manual import of '{0}' failed. Error:\r\n{1}", _baseWatchDir, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
             }
         }
 
@@ -118,8 +118,9 @@ namespace SylaNex.E4D
                     }));
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _log.ErrorFormat("Could not enqueue '{0}'. Error:\r\n{1}", fileNameOrDirectory, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
             }
         }
 
@@ -153,10 +154,9 @@ namespace SylaNex.E4D
                         _projectsImported.Add(projectFileID);
 
                         _log.InfoFormat("E4D project {0} is complete.", projectFile);
-                        // The pause and the arrival event run on the UI thread while the lock is
-                        // held, so each hand-off blocks the dispatcher for at least one second.
-                        Thread.Sleep(1000);
-                        OnE4DProjectArrived(projectFile);
+                        // The arrival event follows one second later on the UI thread, without
+                        // blocking the dispatcher meanwhile.
+                        System.Threading.Tasks.Task.Delay(1000).ContinueWith(t => OnE4DProjectArrived(projectFile), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
                     }
                 }
             }

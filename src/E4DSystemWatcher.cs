@@ -54,14 +54,15 @@ namespace SylaNex.E4D
             try
             {
                 // Only top-level folders are treated as cases. Any exception during enumeration
-                // silently ends the manual import.
+                // ends the manual import and is logged.
                 foreach (string projectDir in Directory.GetDirectories(_baseWatchDir, "*", SearchOption.TopDirectoryOnly))
                 {
                     EnqueueProject(projectDir);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.ErrorFormat("Manual import of '{0}' failed. Error:\r\n{1}", _baseWatchDir, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
             }
         }
        
@@ -123,7 +124,10 @@ namespace SylaNex.E4D
                     }));
                 }
             }
-            catch{}
+            catch (Exception ex)
+            {
+                _log.ErrorFormat("Could not enqueue '{0}'. Error:\r\n{1}", fileNameOrDirectory, ExceptionHelper.GetExceptionMessageIncludingInnerExceptions(ex));
+            }
         }
 
 

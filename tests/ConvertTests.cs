@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using SylaNex.Base.WorkParameters.Model;
 using SylaNex.DataAccess;
 using SylaNex.DataAccess.Model;
 using SylaNex.DataAccess.Model.Treatment;
@@ -47,6 +48,11 @@ namespace ScanImport04.Tests
             Assert.Null(converter.Convert(new LabModel(), null, ref status, ref warnings));
             Assert.Equal(ImportStatus.PermanentlyFailed, status);
             Assert.StartsWith("ScanImport04.E4DMappingDBFileCorrupt", warnings);
+
+            var unnamed = new SylaNex.E4D.E4D2DentalProjectConverter(null, CaseFolder.MappingFile);
+            status = default;
+            Assert.Null(unnamed.Convert(new LabModel(), null, ref status, ref warnings));
+            Assert.Equal(ImportStatus.PermanentlyFailed, status);
         }
 
         [Fact]
@@ -59,6 +65,12 @@ namespace ScanImport04.Tests
             Assert.Equal(ImportStatus.Inconsistent, status);
             Assert.Equal(new[] { "16", "15" }, t.ToothList.Select(tw => tw.ToothId));
             Assert.Contains("ScanImport04.ToothSkipped: 14", warnings);
+
+            var mapping = Path.Combine(c.Root, "mapping.config");
+            File.WriteAllText(mapping, File.ReadAllText(CaseFolder.MappingFile).Replace("<RecoTypeMappings>", "<RecoTypeMappings><RecoTypeMapping RecoTypeImport=\"Bridge\" />"));
+            status = default;
+            t = new SylaNex.E4D.E4D2DentalProjectConverter(c.SummaryFile, mapping).Convert(new LabModel(), null, ref status, ref warnings);
+            Assert.Contains("ScanImport04.ReconstructionTypeMappingMissing: 14, Bridge", warnings);
         }
 
         [Fact]
@@ -73,6 +85,13 @@ namespace ScanImport04.Tests
             Assert.Equal("Composite", c.Work(t, "15").MaterialString);
             Assert.Contains("UseDefaultInstead", warnings);
             Assert.Contains("UseFirstAvail", warnings);
+
+            var info = WorkParamsInfo.GetDefaultCopy();
+            info.WorkTypes.Single(w => w.ShortName == "Inlay").UsedMaterials.Clear();
+            c.Converter.EnforcedWorkParamsInfo = info;
+            t = c.Convert(out status, out warnings);
+            Assert.Equal(new[] { "16" }, t.ToothList.Select(tw => tw.ToothId));
+            Assert.Contains("ScanImport04.WorkType.EmptyMaterialList: Inlay", warnings);
         }
 
         [Fact]
@@ -92,6 +111,15 @@ namespace ScanImport04.Tests
             Assert.Equal(0.1, Numeric(c.Work(t, "16"), "CementGap"));
             Assert.Equal(3.0, Numeric(c.Work(t, "16"), "MinimalThickness"));
             Assert.Equal(0.08, Numeric(c.Work(t, "15"), "CementGap"));
+
+            using var d = new CaseFolder("", CaseFolder.UpperCrownAndInlay);
+            var noValues = new CustomWorkDefinition { WorkType = "Crown", Material = "LithiumDisilicate", Practice = d.Practice };
+            noValues.ParamList.Add(new NumericToothWorkParameter { ParameterString = "CementGap" });
+            noValues.ParamList.Add(new NumericToothWorkParameter { ParameterString = "MinimalThickness" });
+            DAOFactory.CustomWorkDefinitionDAO.Add(noValues);
+            t = d.Convert();
+            Assert.Equal(0.05, Numeric(d.Work(t, "16"), "CementGap"));
+            Assert.Equal(0.5, Numeric(d.Work(t, "16"), "MinimalThickness"));
         }
 
         [Fact]

@@ -69,6 +69,24 @@ namespace ScanImport04.Tests
 
             Assert.Equal("prep.stl", File.ReadAllText(Path.Combine(target, "P1-upperjaw.stl")));
             Assert.Equal(4, Directory.GetFiles(target).Length);
+
+            using var rawOnly = new CaseFolder("<PreparationScanRaw stl_file=\"raw.stl\" />", CaseFolder.UpperCrownAndInlay, "raw.stl", "margin_16.pts");
+            rawOnly.Convert();
+            target = Copy(rawOnly, out _, out _, out _);
+            Assert.Equal("raw.stl", File.ReadAllText(Path.Combine(target, "P1-upperjaw.stl")));
+        }
+
+        [Fact]
+        public void RestorationsInBothJawsSkipTheScansNamedByJaw()
+        {
+            using var c = new CaseFolder(CaseFolder.PrepAndAntagonist, CaseFolder.UpperCrownAndInlay + "<tooth ada_id=\"30\" type=\"Crown\" />", "prep.stl", "antagonist.stl", "margin_16.pts");
+            c.Convert();
+
+            var target = Copy(c, out var copied, out _, out _);
+
+            Assert.True(copied);
+            Assert.Equal(new[] { "P1-16-margin.xyz", "case_summary.xml", "import.log" },
+                         Directory.GetFiles(target).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
         }
 
         [Fact]

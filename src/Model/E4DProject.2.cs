@@ -25,8 +25,8 @@ namespace SylaNex.E4D.Model
 
         /// <summary>
         /// For each mapping keyword group with more than one model type present, only the scan of
-        /// the lowest PreferenceOrder survives; every other scan in that group is dropped. Scans
-        /// whose type has no group pass through unchanged.
+        /// the lowest PreferenceOrder that was scanned survives; every other scan in that group is
+        /// dropped. Scans whose type has no group pass through unchanged.
         /// </summary>
         protected IEnumerable<ScanModel> GetScanModelsToUse()
         {
@@ -63,7 +63,8 @@ namespace SylaNex.E4D.Model
                 var ordered = molstGroup.OrderBy(bt => bt.PreferenceOrder);
 
                 // For current keyword group, retrieve the scan model of the most preferred model type
-                var first = ScanData.FirstOrDefault(bw => bw.GetModelTypeString() == ordered.First().ModelType);
+                // that was scanned
+                var first = ordered.Select(md => ScanData.FirstOrDefault(bw => bw.GetModelTypeString() == md.ModelType)).FirstOrDefault(sm => sm != null);
 
                 if (first != null)
                 {
@@ -420,8 +421,7 @@ namespace SylaNex.E4D.Model
         }
 
         /// <summary>
-        /// True only when there is at least one restoration and none of them is in the lower jaw;
-        /// teeth the utility places in neither jaw do not block it.
+        /// True when any restoration is in the upper jaw.
         /// </summary>
         [XmlIgnore]
         public bool AnyJobInUpper
@@ -435,18 +435,18 @@ namespace SylaNex.E4D.Model
 
                 foreach (var ti in ToothInfos)
                 {
-                    if (ToothNumberingUtil.GetJawForTooth(ti.FDIId.ToString()) == Jaws.Lower)
+                    if (ToothNumberingUtil.GetJawForTooth(ti.FDIId.ToString()) == Jaws.Upper)
                     {
-                        return false;
+                        return true;
                     }
                 }
 
-                return true;
+                return false;
             }
         }
 
         /// <summary>
-        /// Mirror of AnyJobInUpper: true only when no restoration is in the upper jaw.
+        /// Mirror of AnyJobInUpper: true when any restoration is in the lower jaw.
         /// </summary>
         [XmlIgnore]
         public bool AnyJobInLower
@@ -460,13 +460,13 @@ namespace SylaNex.E4D.Model
 
                 foreach (var ti in ToothInfos)
                 {
-                    if (ToothNumberingUtil.GetJawForTooth(ti.FDIId.ToString()) == Jaws.Upper)
+                    if (ToothNumberingUtil.GetJawForTooth(ti.FDIId.ToString()) == Jaws.Lower)
                     {
-                        return false;
+                        return true;
                     }
                 }
 
-                return true;
+                return false;
             }
         }
         #endregion
@@ -555,6 +555,7 @@ namespace SylaNex.E4D.Model
 
         private static ModuleBuilder _moduleBuilder = null;
         static Dictionary<string, Type> _typeCache = new Dictionary<string, Type>();
+        static Dictionary<string, XmlSerializer> _serializerCache = new Dictionary<string, XmlSerializer>();
 
         /// <summary>
         /// The element names under ScanData come from the mapping table, so every ModelType is
@@ -582,7 +583,15 @@ namespace SylaNex.E4D.Model
             }
 
             xmlAttributeOverrides.Add(typeof(E4DProject), "ScanData", attrs);
-            XmlSerializer serializer = new XmlSerializer(typeof(E4DProject), xmlAttributeOverrides);
+            // A serializer built with overrides emits an assembly that is never unloaded, so one is
+            // kept per list of model types.
+            string serializerKey = string.Join("|", mappingDB.ModelToScanTypeMappings.Select(m => m.ModelType));
+            XmlSerializer serializer;
+            if (!_serializerCache.TryGetValue(serializerKey, out serializer))
+            {
+                serializer = new XmlSerializer(typeof(E4DProject), xmlAttributeOverrides);
+                _serializerCache.Add(serializerKey, serializer);
+            }
 
             E4DProject p = null;
             using (var s = File.OpenRead(fileName))
@@ -690,6 +699,7 @@ namespace SylaNex.E4D.Model
                 var intermediatetn = Path.GetTempFileName();
                 FileFormatConverter.Convert(on, intermediatetn);
                 File.Copy(intermediatetn, tn, true);
+                File.Delete(intermediatetn);
             }
         }
     }

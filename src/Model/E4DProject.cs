@@ -58,8 +58,8 @@ namespace SylaNex.E4D.Model
         /// <summary>
         /// Mapping configs that share a GroupKeyword and whose ScanType occurs in the project form
         /// a conflict when there are two or more. Every scan whose model type belongs to such a
-        /// group is dropped, and then the scan for the lowest PreferenceOrder config is added back.
-        /// Scans outside any conflict are all kept.
+        /// group is dropped, and then the scan of the lowest PreferenceOrder config that has one is
+        /// added back. Scans outside any conflict are all kept.
         /// </summary>
         protected IEnumerable<ScanModel> GetScanModelsToUse()
         {
@@ -90,9 +90,9 @@ namespace SylaNex.E4D.Model
                                       orderby c.PreferenceOrder ascending
                                       select c;
 
-                // Only the config ranked first is looked up, and only the first scan of that model
-                // type is kept.
-                var preferred = ScanData.FirstOrDefault(cd => cd.GetModelTypeString() == ordered_configs.First().ModelType);
+                // The best ranked config that has a scan is looked up, and only the first scan of
+                // that model type is kept.
+                var preferred = ordered_configs.Select(o => ScanData.FirstOrDefault(cd => cd.GetModelTypeString() == o.ModelType)).FirstOrDefault(sm => sm != null);
                 if (preferred != null)
                 {
                     result_exclude.Add(preferred);
@@ -357,9 +357,8 @@ namespace SylaNex.E4D.Model
         }
 
         /// <summary>
-        /// True only when ToothInfos is non-empty and no tooth maps to the lower jaw. A tooth
-        /// mapping to neither jaw does not count against it, so this and AnyJobInLower are both
-        /// true only when no tooth maps to either jaw.
+        /// True when any tooth maps to the upper jaw, so this and AnyJobInLower are both true when
+        /// the restorations span both jaws.
         /// </summary>
         [XmlIgnore]
         public bool AnyJobInUpper
@@ -371,10 +370,10 @@ namespace SylaNex.E4D.Model
 
                 foreach (ToothInfo ti in this.ToothInfos)
                 {
-                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString() ?? "") == exoScanManager.Jaws.Lower)
-                        return false;
+                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString() ?? "") == exoScanManager.Jaws.Upper)
+                        return true;
                 }
-                return true;
+                return false;
             }
         }
 
@@ -388,10 +387,10 @@ namespace SylaNex.E4D.Model
 
                 foreach (ToothInfo ti in this.ToothInfos)
                 {
-                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString() ?? "") == exoScanManager.Jaws.Upper)
-                        return false;
+                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString() ?? "") == exoScanManager.Jaws.Lower)
+                        return true;
                 }
-                return true;
+                return false;
             }
         }
 
@@ -450,6 +449,8 @@ namespace SylaNex.E4D.Model
         /// </summary>
         static Dictionary<string, Type> _typeCache = new Dictionary<string, Type>();
 
+        static Dictionary<string, XmlSerializer> _serializerCache = new Dictionary<string, XmlSerializer>();
+
         /// <summary>
         /// Each mapping's ModelType becomes both an element name under the case root and the name
         /// of an emitted ScanModel subclass. So GetModelTypeString of a loaded scan equals its
@@ -473,7 +474,15 @@ namespace SylaNex.E4D.Model
 
             xmlOverrides.Add(typeof(E4DProject), "ScanData", classAttributes);
 
-            XmlSerializer ser = new XmlSerializer(typeof(E4DProject), xmlOverrides);
+            // A serializer built with overrides emits an assembly that is never unloaded, so one is
+            // kept per list of model types.
+            string serializerKey = string.Join("|", mappingDB.ModelToScanTypeMappings.Select(m => m.ModelType));
+            XmlSerializer ser;
+            if (!_serializerCache.TryGetValue(serializerKey, out ser))
+            {
+                ser = new XmlSerializer(typeof(E4DProject), xmlOverrides);
+                _serializerCache.Add(serializerKey, ser);
+            }
             E4DProject result = null;
             using (FileStream reader = File.OpenRead(fileName))
             {

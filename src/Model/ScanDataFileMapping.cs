@@ -26,6 +26,7 @@ namespace SylaNex.E4D.Model
                 var tempfilename = Path.GetTempFileName();
                 FileFormatConverter.Convert(OriginalName, tempfilename);
                 File.Copy(tempfilename, TargetName, true);
+                File.Delete(tempfilename);
             }
         }
     }
