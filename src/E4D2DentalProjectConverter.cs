@@ -128,14 +128,14 @@ namespace SylaNex.E4D
             if (!File.Exists(ProjectFileName))
             {
                 importStatus = ImportStatus.PermanentlyFailed;
-                warnings = (ConfigBase.Translation.StringFormat("ScanImport04.E4DProjectFileNotFound", ProjectFileName));
+                warnings = ConfigBase.Translation.StringFormat("ScanImport04.E4DProjectFileNotFound", ProjectFileName);
                 _clog.AppendLineAndSave("Error reading Project File {0}. Message:\r\n{1}", ProjectFileName, warnings);
                 return null;
             }
             if (string.IsNullOrEmpty(_mappingDBFileName))
             {
                 importStatus = ImportStatus.PermanentlyFailed;
-                warnings = (ConfigBase.Translation["ScanImport04.E4DMappingDBFileNotSpecified"]);
+                warnings = ConfigBase.Translation["ScanImport04.E4DMappingDBFileNotSpecified"];
                 _clog.AppendLineAndSave("Error importing mapping DB. Message:\r\n{0}", warnings);
                 return null;
             }
@@ -231,7 +231,7 @@ namespace SylaNex.E4D
             // Antagonist problems are shown in a message box and never set hasErrors.
             ProceedAntagonist(t);
 
-            var addInformation = (string)null;
+            string addInformation = null;
 
             if (!string.IsNullOrEmpty(projectWarnings))
             {
@@ -616,7 +616,7 @@ namespace SylaNex.E4D
             ToothWork tw = new ToothWork();
             tw.WorkTypeString = wd.WorkType.ShortName;
             tw.MaterialString = wd.Material.ShortName;
-            tw.ToothId = toothIdFDI.ToString() ?? "";
+            tw.ToothId = toothIdFDI.ToString();
 
             CustomWorkDefinition cwd = null;
             // Without a practice, no custom definition is looked up and work-type defaults are
@@ -661,14 +661,14 @@ namespace SylaNex.E4D
             {
                 NumericToothWorkParameter ntwp = new NumericToothWorkParameter();
                 ntwp.ParameterString = NumericEnumWTP.ShortName;
-                double? paramValue = NumericEnumWTP.Value != null ? NumericEnumWTP.Value.Value : (double?)null;
+                double? paramValue = NumericEnumWTP.Value;
                 if (cwd != null)
                 {
                     NumericToothWorkParameter ntwpCwd = CustomWorkDefinition.FindNumericParameter(NumericEnumWTP.ShortName, cwd.ParamList);
                     if (ntwpCwd != null && ntwpCwd.Value != null)
                     {
                         // Enum parameters take the custom value without a range check.
-                        paramValue = (double)ntwpCwd.Value;
+                        paramValue = ntwpCwd.Value;
                     }
                 }
                 ntwp.Value = paramValue;

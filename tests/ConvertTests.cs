@@ -11,7 +11,7 @@ using Xunit;
 namespace ScanImport04.Tests
 {
     /// <summary>
-    /// J2: a scanner case becomes a treatment of the host.
+    /// A scanner case becomes a treatment of the host.
     /// </summary>
     public class ConvertTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace ScanImport04.Tests
 {
     /// <summary>
-    /// J3: after Convert the case's files are copied into the dental project folder; J1's
+    /// After Convert the case's files are copied into the dental project folder; the watcher's
     /// completeness check runs on the same parts outside WPF.
     /// </summary>
     public class CopyTests

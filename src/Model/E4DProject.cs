@@ -370,7 +370,7 @@ namespace SylaNex.E4D.Model
 
                 foreach (ToothInfo ti in this.ToothInfos)
                 {
-                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString() ?? "") == exoScanManager.Jaws.Upper)
+                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString()) == exoScanManager.Jaws.Upper)
                         return true;
                 }
                 return false;
@@ -387,7 +387,7 @@ namespace SylaNex.E4D.Model
 
                 foreach (ToothInfo ti in this.ToothInfos)
                 {
-                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString() ?? "") == exoScanManager.Jaws.Lower)
+                    if (ToothServices.GetJawForTooth(ti.FDIId.ToString()) == exoScanManager.Jaws.Lower)
                         return true;
                 }
                 return false;
