@@ -7,6 +7,7 @@ namespace SylaNex.E4D
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Threading;
     using DentalConfig.Utils;
@@ -156,7 +157,7 @@ namespace SylaNex.E4D
                         _log.InfoFormat("E4D project {0} is complete.", projectFile);
                         // The arrival event follows one second later on the UI thread, without
                         // blocking the dispatcher meanwhile.
-                        System.Threading.Tasks.Task.Delay(1000).ContinueWith(t => OnE4DProjectArrived(projectFile), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+                        Task.Delay(1000).ContinueWith(t => OnE4DProjectArrived(projectFile), TaskScheduler.FromCurrentSynchronizationContext());
                     }
                 }
             }
